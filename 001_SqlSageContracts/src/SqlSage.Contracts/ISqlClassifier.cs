@@ -1,0 +1,11 @@
+namespace SqlSage.Contracts
+{
+    /// <summary>
+    /// Classifies an ad-hoc SQL string as Read, Write, Ddl or Unknown, which decides
+    /// whether a statement runs without confirmation.
+    /// </summary>
+    public interface ISqlClassifier
+    {
+        SqlClassification Classify(string sql);
+    }
+}

@@ -1,0 +1,77 @@
+using System;
+using System.Linq;
+using System.Text;
+using Microsoft.SqlServer.Management.UI.VSIntegration;
+using Microsoft.VisualStudio.Shell;
+using SqlSage.Contracts;
+
+namespace SqlSage.Extension
+{
+    internal static class SsmsConnectionReader
+    {
+        private const string DatabaseKey = "DATABASE";
+        private const int SqlServerAuth = 1;
+
+        public static ConnectionContext TryReadActiveConnection()
+        {
+            ThreadHelper.ThrowIfNotOnUIThread(nameof(TryReadActiveConnection));
+            try
+            {
+                var info = ServiceCache.ScriptFactory?.CurrentlyActiveWndConnectionInfo;
+                var ui = info?.UIConnectionInfo;
+                if (ui == null || string.IsNullOrWhiteSpace(ui.ServerName))
+                    return null;
+
+                var server = ui.ServerName.Trim();
+                var database = ReadDatabase(ui);
+
+                var sqlAuth = ui.AuthenticationType == SqlServerAuth;
+                var user = ui.UserName;
+                var actor = !string.IsNullOrWhiteSpace(user) ? user : (sqlAuth ? "(sql login)" : Environment.UserName);
+
+                var connectionString = BuildConnectionString(server, database, sqlAuth, user);
+                return new ConnectionContext(server, database ?? string.Empty, actor, connectionString);
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
+
+        private static string ReadDatabase(Microsoft.SqlServer.Management.Smo.RegSvrEnum.UIConnectionInfo uci)
+        {
+            var options = uci.AdvancedOptions;
+            if (options == null)
+                return null;
+
+            var database = options[DatabaseKey];
+            if (string.IsNullOrWhiteSpace(database))
+            {
+                foreach (string key in options.AllKeys)
+                {
+                    if (key != null && key.Equals(DatabaseKey, StringComparison.OrdinalIgnoreCase))
+                    {
+                        database = options[key];
+                        break;
+                    }
+                }
+            }
+
+            return string.IsNullOrWhiteSpace(database) ? null : database.Trim();
+        }
+
+        private static string BuildConnectionString(string server, string database, bool sqlAuth, string user)
+        {
+            var sb = new StringBuilder();
+            sb.Append("Server=").Append(server).Append(';');
+            if (!string.IsNullOrWhiteSpace(database))
+                sb.Append("Database=").Append(database).Append(';');
+            if (sqlAuth && !string.IsNullOrWhiteSpace(user))
+                sb.Append("User ID=").Append(user).Append(";Integrated Security=false;");
+            else
+                sb.Append("Integrated Security=true;");
+            sb.Append("TrustServerCertificate=true;Encrypt=false;");
+            return sb.ToString();
+        }
+    }
+}
