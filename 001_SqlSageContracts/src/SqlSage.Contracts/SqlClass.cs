@@ -6,13 +6,13 @@ namespace SqlSage.Contracts
     public enum SqlClass
     {
         /// <summary>Runs immediately without confirmation.</summary>
-        Read,
+        ReadOnly,
         /// <summary>Requires explicit user confirmation.</summary>
-        Write,
+        Mutating,
         /// <summary>Requires explicit user confirmation.</summary>
-        Ddl,
+        Schema,
         /// <summary>Anything the classifier can't confidently place.
         /// Requires explicit user confirmation.</summary>
-        Unknown
+        Unsafe
     }
 }

@@ -12,6 +12,6 @@ namespace SqlSage.Contracts
         }
 
         /// <summary>True unless Class is Read.</summary>
-        public bool RequiresConfirmation => Class != SqlClass.Read;
+        public bool RequiresConfirmation => Class != SqlClass.ReadOnly;
     }
 }
