@@ -4,6 +4,7 @@ using Xunit;
 
 namespace SqlSage.Tests;
 
+[Collection("environment")] // changes ANTHROPIC_API_KEY
 public class PromptAndModelTests
 {
     private static readonly ConnectionContext Conn = new("prod-sql-01", "Sales", "sa", "Server=prod-sql-01;");

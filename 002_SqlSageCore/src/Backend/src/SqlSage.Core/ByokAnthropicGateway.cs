@@ -15,8 +15,9 @@ namespace SqlSage.Core
     public sealed class ByokAnthropicGateway : ILlmGateway, ISupportsModelListing
     {
         // Our own key + request flow: POST /v1/messages streams back text deltas and tool_use blocks over SSE.
-        private const string Endpoint = "https://api.anthropic.com/v1/messages";
-        private const string ModelsEndpoint = "https://api.anthropic.com/v1/models?limit=100";
+        private static string BaseUrl => Environment.GetEnvironmentVariable("ANTHROPIC_BASE_URL") ?? "https://api.anthropic.com";
+        private static string Endpoint => BaseUrl + "/v1/messages";
+        private static string ModelsEndpoint => BaseUrl + "/v1/models?limit=100";
         private const string AnthropicVersion = "2023-06-01";
         private const string DefaultModel = "claude-sonnet-4-5";
         private static readonly HttpClient Http = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
