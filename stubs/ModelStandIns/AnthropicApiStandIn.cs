@@ -138,7 +138,7 @@ public sealed class AnthropicApiStandIn : IDisposable
         {
             string answer = toolResult != null
                 ? PlainModel.AnswerWithResult(ToolNameOf(messages, (string?)toolResult["tool_use_id"]), ResultText(toolResult["content"]))
-                : PlainModel.AnswerTo(UserText(last));
+                : PlainModel.AnswerTo(UserText(last), messages.Count(m => (string?)m!["role"] == "user" && m["content"] is JsonValue) - 1);
             await Send("content_block_start", new JsonObject { ["index"] = 0, ["content_block"] = new JsonObject { ["type"] = "text", ["text"] = "" } });
             foreach (string part in PlainModel.Chunks(answer))
                 await Send("content_block_delta", new JsonObject { ["index"] = 0, ["delta"] = new JsonObject { ["type"] = "text_delta", ["text"] = part } });

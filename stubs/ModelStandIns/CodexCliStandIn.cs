@@ -30,7 +30,7 @@ internal static class CodexCliStandIn
             return 1;
         }
 
-        string answer = PlainModel.AnswerTo(userText);
+        string answer = PlainModel.AnswerTo(userText, PlainModel.EarlierQuestions(prompt));
         try
         {
             string? servers = args.Where((a, i) => i > 0 && args[i - 1] == "-c").FirstOrDefault(a => a.StartsWith("mcp_servers=", StringComparison.Ordinal));

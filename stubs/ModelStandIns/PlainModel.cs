@@ -24,7 +24,12 @@ internal static class PlainModel
         return (tool, "{}");
     }
 
-    public static string AnswerTo(string userText) => "You asked: " + userText.Trim();
+    /// <summary>Text made from the user's message, saying how many earlier questions the conversation held.</summary>
+    public static string AnswerTo(string userText, int earlierQuestions) =>
+        "You asked: " + userText.Trim() + (earlierQuestions > 0 ? $" (after {earlierQuestions} earlier question{(earlierQuestions > 1 ? "s" : "")})" : "");
+
+    /// <summary>The user questions of a CLI prompt before the latest one.</summary>
+    public static int EarlierQuestions(string prompt) => Math.Max(0, Regex.Matches(prompt, "(^|\n)User: ").Count - 1);
 
     public static string AnswerWithResult(string tool, string result) => $"The {tool} tool returned: {result}";
 

@@ -102,7 +102,7 @@ namespace SqlSage.Extension
                 // A fresh chat-only gateway per session (no tool handler).
                 CreateSession = (conn, modelId) =>
                 {
-                    var gw = new CodexCliGateway(executablePath: exePath, model: modelId);
+                    var gw = new CodexCliGateway(executablePath: exePath, defaultModel: modelId);
                     return new ChatSession(gw, null) { Model = modelId };
                 }
             };
