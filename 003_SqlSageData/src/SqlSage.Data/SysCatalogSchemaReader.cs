@@ -107,24 +107,20 @@ SELECT CAST(SERVERPROPERTY('ProductVersion') AS nvarchar(128)) AS product_versio
                     sb.AppendLine();
                 }
 
-                var indexes = new List<KeyValuePair<string, List<string>>>();
-                var indexInfo = new Dictionary<string, string>();
+                // Rows come ordered by index, then key column: one entry per index, its columns in key order.
+                var indexes = new List<(string Name, string Kind, List<string> Columns)>();
                 foreach (string[] i in await QueryAsync(conn, IndexesSql, byId, ct).ConfigureAwait(false))
                 {
-                    string key = i[0] ?? "(unnamed)";
-                    if (!indexInfo.ContainsKey(key))
-                    {
-                        indexInfo[key] = IsTrue(i[2]) ? "PRIMARY KEY " + i[1] : (IsTrue(i[3]) ? "UNIQUE " : string.Empty) + i[1];
-                        indexes.Add(new KeyValuePair<string, List<string>>(key, new List<string>()));
-                    }
-                    indexes[indexes.Count - 1].Value.Add(i[4]);
+                    if (indexes.Count == 0 || indexes[indexes.Count - 1].Name != (i[0] ?? "(unnamed)"))
+                        indexes.Add((i[0] ?? "(unnamed)", IsTrue(i[2]) ? "PRIMARY KEY " + i[1] : (IsTrue(i[3]) ? "UNIQUE " : string.Empty) + i[1], new List<string>()));
+                    indexes[indexes.Count - 1].Columns.Add(i[4]);
                 }
                 if (indexes.Count > 0)
                 {
                     sb.AppendLine("Indexes:");
-                    foreach (KeyValuePair<string, List<string>> i in indexes)
-                        sb.Append("- ").Append(i.Key).Append(": ").Append(indexInfo[i.Key])
-                          .Append(" (").Append(string.Join(", ", i.Value)).AppendLine(")");
+                    foreach (var i in indexes)
+                        sb.Append("- ").Append(i.Name).Append(": ").Append(i.Kind)
+                          .Append(" (").Append(string.Join(", ", i.Columns)).AppendLine(")");
                 }
 
                 List<string[]> fks = await QueryAsync(conn, ForeignKeysSql, byId, ct).ConfigureAwait(false);
