@@ -25,12 +25,9 @@ internal sealed class CatalogBuilder(SqliteConnection db)
             string row = $"({id}, @n, {DboSchemaId}, '{(table ? "U" : "V")}', '{(table ? "USER_TABLE" : "VIEW")}', 0)";
             Exec($"INSERT INTO sys.objects VALUES {row}; INSERT INTO sys.{(table ? "tables" : "views")} VALUES {row}", name);
         }
+        var pks = objects.ToDictionary(o => (string)o[0]!, o => FillColumns((string)o[0]!));
         foreach (var o in objects)
-        {
-            string name = (string)o[0]!;
-            var pk = FillColumns(name);
-            if ((string)o[1]! == "table") FillIndexesAndKeys(name, pk);
-        }
+            if ((string)o[1]! == "table") FillIndexesAndKeys((string)o[0]!, pks[(string)o[0]!]);
     }
 
     /// <summary>Columns and their types; returns the primary key's column ids in key order.</summary>

@@ -53,6 +53,10 @@ public class SqlToolsTests(StandInFixture db) : IClassFixture<StandInFixture>
         Assert.Contains("- Email nvarchar(200) NULL", customers);
         Assert.Contains("UX_Customers_Email: UNIQUE NONCLUSTERED (Email)", customers);
 
+        string lines = Text((await Invoke("get_schema", "{\"object_name\":\"dbo.OrderLines\"}")).Json);
+        Assert.Contains("FK_OrderLines_Orders: OrderId -> dbo.Orders(OrderId)", lines);
+        Assert.Contains("FK_OrderLines_Products: ProductId -> dbo.Products(ProductId)", lines);
+
         var (missing, result) = await Invoke("get_schema", "{\"object_name\":\"dbo.Nope'; DROP TABLE dbo.Orders; --\"}");
         Assert.False(result.IsError);
         Assert.Contains("was not found", Text(missing));

@@ -375,6 +375,7 @@ namespace SqlSage.Extension.ViewModels
 
         private void ApiKeyChanged()
         {
+            _sessionKey = null; // the next send makes a session with the new key
             OnChanged(nameof(HasApiKey));
             OnChanged(nameof(ApiKeyState));
             _ = RefreshAuthAsync();
