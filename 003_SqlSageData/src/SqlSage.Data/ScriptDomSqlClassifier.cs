@@ -16,7 +16,7 @@ namespace SqlSage.Data
     {
         // GO is a batch separator, not valid T-SQL -> split and classify each batch.
         private static readonly Regex GoSeparator = new Regex(
-            @"^[\t ]*GO[\t ]*(?<count>\d+)?[\t ]*(?:--.*)?$",
+            @"^[\t ]*GO[\t ]*(?<count>\d+)?[\t ]*(?:--.*)?\r?$",
             RegexOptions.Multiline | RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
         public SqlClassification Classify(string sql)
@@ -117,7 +117,7 @@ namespace SqlSage.Data
 
                 if (name == "SelectStatement")
                 {
-                    // Refined below: SELECT INTO / side-effect calls escalate.
+                    // Refined below: SELECT INTO / side-effect calls / remote and file rowsets escalate.
                     if (Worst == SqlClass.ReadOnly) Reason = "Pure SELECT statement(s): no INTO and no side effects.";
                 }
                 else if (Dml.Contains(name))
@@ -151,6 +151,15 @@ namespace SqlSage.Data
             {
                 // NEXT VALUE FOR advances a sequence: a side effect even inside a SELECT.
                 Escalate(SqlClass.Mutating, "NEXT VALUE FOR advances a sequence (side effect, requires confirmation).");
+            }
+
+            public override void Visit(TableReference node)
+            {
+                // OPENQUERY / OPENROWSET / OPENDATASOURCE run a statement on another server or read a server-side
+                // file: what they do there cannot be seen from the SELECT.
+                if (node is OpenQueryTableReference || node is OpenRowsetTableReference || node is BulkOpenRowset ||
+                    node is OpenRowsetCosmos || node is AdHocTableReference)
+                    Escalate(SqlClass.Unsafe, "Linked-server or ad hoc rowset source cannot be statically proven safe: " + node.GetType().Name + ".");
             }
         }
     }

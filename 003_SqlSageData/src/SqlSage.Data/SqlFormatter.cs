@@ -15,7 +15,7 @@ namespace SqlSage.Data
     public sealed class SqlFormatter
     {
         private static readonly Regex GoSeparator = new Regex(
-            @"^[\t ]*GO[\t ]*(?<count>\d+)?[\t ]*(?:--.*)?$",
+            @"^[\t ]*GO[\t ]*(?<count>\d+)?[\t ]*(?:--.*)?\r?$",
             RegexOptions.Multiline | RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
         private readonly SqlScriptGeneratorOptions _options;
@@ -58,16 +58,22 @@ namespace SqlSage.Data
             try
             {
                 var outputs = new List<string>();
+                MatchCollection separators = GoSeparator.Matches(sql);
+                int next = 0;
+                string count = string.Empty; // " n" of a "GO n" after the last formatted batch: it runs n times
                 foreach (string batch in SplitOnGo(sql))
                 {
+                    string after = next < separators.Count ? separators[next++].Groups["count"].Value : string.Empty;
                     if (string.IsNullOrWhiteSpace(batch)) continue;
                     if (!TryFormatBatch(batch, out string formatted)) return sql;
-                    if (!string.IsNullOrEmpty(formatted)) outputs.Add(formatted);
+                    if (string.IsNullOrEmpty(formatted)) continue;
+                    outputs.Add((outputs.Count > 0 ? "GO" + count + Environment.NewLine : string.Empty) + formatted);
+                    count = after.Length > 0 ? " " + after : string.Empty;
                 }
 
                 if (outputs.Count == 0) { ok = true; return sql; }
                 ok = true;
-                return string.Join(Environment.NewLine + "GO" + Environment.NewLine, outputs);
+                return string.Join(Environment.NewLine, outputs) + (count.Length > 0 ? Environment.NewLine + "GO" + count : string.Empty);
             }
             catch
             {
