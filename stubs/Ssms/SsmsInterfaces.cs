@@ -29,6 +29,7 @@ namespace Microsoft.SqlServer.Management.Smo.RegSvrEnum
         public string ServerName { get; set; }
         public int AuthenticationType { get; set; }
         public string UserName { get; set; }
+        public string Password { get; set; }
         public NameValueCollection AdvancedOptions { get; } = new NameValueCollection();
     }
 }
