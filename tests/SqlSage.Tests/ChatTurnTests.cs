@@ -92,6 +92,45 @@ public class ChatTurnTests(StandInFixture db, ModelStandInFixture models) : ICla
     }
 
     [Fact]
+    public async Task Codex_with_tools_runs_in_the_read_only_sandbox_unless_told_otherwise()
+    {
+        // A codex that only records its arguments.
+        string dir = Directory.CreateTempSubdirectory().FullName, argsFile = Path.Combine(dir, "args"), exe = Path.Combine(dir, "codex");
+        File.WriteAllText(exe, $"#!/bin/sh\ncat >/dev/null\nprintf '%s\\n' \"$@\" > '{argsFile}'\necho '{{\"type\":\"turn.completed\"}}'\n");
+        File.SetUnixFileMode(exe, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+
+        var handler = new SqlToolHandler(db.Connection);
+        Assert.IsType<TurnEvent.Completed>((await Send(new ChatSession(new CodexCliGateway(exe, toolHandler: handler), handler), "hello", db.Connection))[^1]);
+        string[] args = File.ReadAllLines(argsFile);
+        Assert.Contains("read-only", args);
+        Assert.DoesNotContain("--dangerously-bypass-approvals-and-sandbox", args);
+        Directory.Delete(dir, true);
+    }
+
+    private sealed class CancelledWhileRunning(ISqlToolHandler tools, CancellationTokenSource turn) : ISqlToolHandler
+    {
+        public IReadOnlyList<ToolDefinition> GetToolDefinitions() => tools.GetToolDefinitions();
+
+        public Task<ToolResult> InvokeAsync(ToolInvocation invocation, CancellationToken ct)
+        {
+            turn.Cancel(); // the user cancels the turn while the tool runs
+            return tools.InvokeAsync(invocation, ct);
+        }
+    }
+
+    [Fact]
+    public async Task A_turn_cancelled_during_a_tool_keeps_no_tool_call_without_its_result()
+    {
+        using var turn = new CancellationTokenSource();
+        var session = new ChatSession(new ByokAnthropicGateway(ModelStandInFixture.Key), new CancelledWhileRunning(new SqlToolHandler(db.Connection), turn));
+        var events = new List<TurnEvent>();
+        await foreach (TurnEvent ev in session.SendAsync("Use list_tables.", db.Connection, turn.Token)) events.Add(ev);
+
+        Assert.Equal("Turn cancelled during tool execution.", Assert.IsType<TurnEvent.Failed>(events[^1]).Message);
+        Assert.Equal(new[] { ChatRole.User }, session.Messages.Select(m => m.Role));
+    }
+
+    [Fact]
     public async Task Byok_model_list_is_read_from_the_api()
     {
         IReadOnlyList<ModelInfo> models = await new ByokAnthropicGateway(ModelStandInFixture.Key).ListModelsAsync(CancellationToken.None);

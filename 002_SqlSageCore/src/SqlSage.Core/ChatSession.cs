@@ -237,6 +237,8 @@ public sealed class ChatSession
 
                 if (cancelledMidTool)
                 {
+                    // The cancelled call has no result: drop its request so the log stays consistent.
+                    _messages.RemoveAt(_messages.Count - 1);
                     yield return new TurnEvent.Failed("Turn cancelled during tool execution.");
                     yield break;
                 }

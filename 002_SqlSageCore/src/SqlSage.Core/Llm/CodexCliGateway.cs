@@ -73,6 +73,7 @@ namespace SqlSage.Core
             var stderr = new StringBuilder();
             var registration = default(CancellationTokenRegistration);
             var sawTerminal = false;
+            var exitCode = -1;
             if (_toolHandler != null)
             {
                 mcp = new McpToolServer(_toolHandler, _mcpTrace);
@@ -187,6 +188,7 @@ namespace SqlSage.Core
                 try { await writeTask.ConfigureAwait(false); } catch { }
                 try { await drainErrTask.ConfigureAwait(false); } catch { }
                 try { proc.WaitForExit(2000); } catch { }
+                exitCode = SafeExitCode(proc);
             }
             finally
             {
@@ -202,7 +204,7 @@ namespace SqlSage.Core
             }
             else if (!sawTerminal)
             {
-                var code = SafeExitCode(proc);
+                var code = exitCode;
                 var tail = stderr.ToString().Trim();
                 if (code != 0 || tail.Length > 0)
                 {
@@ -368,7 +370,7 @@ namespace SqlSage.Core
         /// Builds the process start info. Always passes <c>exec --json</c> and pipes the prompt
         /// via stdin (no positional prompt argument). The CLI runs with a <c>read-only</c> sandbox,
         /// unless an MCP server is attached and the approval mode (<c>SQLSAGE_CODEX_APPROVAL</c>,
-        /// default <c>bypass</c>) is <c>bypass</c>; then <c>--dangerously-bypass-approvals-and-sandbox</c>
+        /// default <c>never</c>) is set to <c>bypass</c>; then <c>--dangerously-bypass-approvals-and-sandbox</c>
         /// is passed instead.
         /// </summary>
         private static ProcessStartInfo BuildStartInfo(string exe, string? model, string? reasoningEffort, McpToolServer? mcp)
@@ -440,11 +442,11 @@ namespace SqlSage.Core
             var isPs1 = exe.EndsWith(".ps1", StringComparison.OrdinalIgnoreCase);
             if (isCmd)
             {
-                // Batch wrappers run through cmd.exe /c.
+                // Batch wrappers run through cmd.exe /s /c "...": cmd strips only the outer pair of quotes.
                 startInfo.FileName = Environment.GetEnvironmentVariable("ComSpec") ?? "cmd.exe";
-                var wrapped = new List<string> { "/c", exe };
+                var wrapped = new List<string> { exe };
                 wrapped.AddRange(args);
-                startInfo.Arguments = JoinArgs(wrapped);
+                startInfo.Arguments = "/s /c \"" + JoinArgs(wrapped) + "\"";
             }
             else if (isPs1)
             {
@@ -464,7 +466,7 @@ namespace SqlSage.Core
         private static string ResolveCodexApproval()
         {
             var env = Environment.GetEnvironmentVariable("SQLSAGE_CODEX_APPROVAL");
-            return string.IsNullOrWhiteSpace(env) ? "bypass" : env!.Trim();
+            return string.IsNullOrWhiteSpace(env) ? "never" : env!.Trim();
         }
 
         private static string BuildMcpServersOverride(string url)

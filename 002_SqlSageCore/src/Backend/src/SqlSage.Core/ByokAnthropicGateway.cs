@@ -185,6 +185,9 @@ namespace SqlSage.Core
                     foreach (TurnEvent ev in batch)
                         yield return ev;
                 }
+
+                if (!finished)
+                    yield return new TurnEvent.Failed(ct.IsCancellationRequested ? "Turn cancelled." : "The Anthropic stream ended before the message was complete.");
             }
             finally
             {
