@@ -36,7 +36,7 @@ switch (args[0])
 ServerInfo info = await new SysCatalogSchemaReader().ReadServerInfoAsync(connection, CancellationToken.None);
 session.ServerVersion = info.ProductVersion;
 session.EngineEdition = info.EngineEdition;
-session.CompatibilityLevel = info.CompatibilityLevel;
+session.ProductMajorVersion = info.ProductMajorVersion;
 
 int exit = 1;
 await foreach (TurnEvent ev in session.SendAsync(args[2], connection, CancellationToken.None))

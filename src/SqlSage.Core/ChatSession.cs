@@ -63,7 +63,7 @@ public sealed class ChatSession
     public int? EngineEdition { get; set; }
 
     /// <summary>SERVERPROPERTY('ProductMajorVersion') — forwarded to the system-prompt builder (template selection).</summary>
-    public int? CompatibilityLevel { get; set; }
+    public int? ProductMajorVersion { get; set; }
 
     /// <summary>Clears the message log.</summary>
     public void Reset() => _messages.Clear();
@@ -102,7 +102,7 @@ public sealed class ChatSession
     {
         _messages.Add(ChatMessage.User(userText ?? string.Empty));
         string systemPrompt = SystemPromptOverride
-            ?? SqlSystemPromptBuilder.Build(conn, ServerVersion, CompatibilityLevel, EngineEdition, MaskConnection);
+            ?? SqlSystemPromptBuilder.Build(conn, ServerVersion, ProductMajorVersion, EngineEdition, MaskConnection);
         IReadOnlyList<ToolDefinition>? tools = _toolHandler?.GetToolDefinitions();
 
         for (int iteration = 0; iteration < _maxToolIterations; iteration++)

@@ -20,10 +20,10 @@ namespace SqlSage.Core
 
         /// <param name="connection">The active connection, or null when none is open.</param>
         /// <param name="serverVersion">SERVERPROPERTY('ProductVersion'), e.g. "16.0.4135.4".</param>
-        /// <param name="compatibilityLevel">SERVERPROPERTY('ProductMajorVersion'), e.g. 16.</param>
+        /// <param name="productMajorVersion">SERVERPROPERTY('ProductMajorVersion'), e.g. 16.</param>
         /// <param name="engineEdition">SERVERPROPERTY('EngineEdition').</param>
         /// <param name="maskConnection">When true the connection line leaves out the server name.</param>
-        public static string Build(ConnectionContext? connection, string? serverVersion, int? compatibilityLevel,
+        public static string Build(ConnectionContext? connection, string? serverVersion, int? productMajorVersion,
             int? engineEdition, bool maskConnection)
         {
             var sb = new StringBuilder();
@@ -44,7 +44,7 @@ namespace SqlSage.Core
                 sb.AppendLine(".");
             }
 
-            int? major = compatibilityLevel ?? ParseMajor(serverVersion);
+            int? major = productMajorVersion ?? ParseMajor(serverVersion);
             string? firstLine = FirstLine(serverVersion);
             if (firstLine != null || major != null || engineEdition != null)
             {

@@ -3,15 +3,15 @@ namespace SqlSage.Data
     /// <summary>Basic identity of the connected server.</summary>
     public sealed class ServerInfo
     {
-        public ServerInfo(string productVersion, int? engineEdition, int? compatibilityLevel)
+        public ServerInfo(string productVersion, int? engineEdition, int? productMajorVersion)
         {
             ProductVersion = productVersion;
             EngineEdition = engineEdition;
-            CompatibilityLevel = compatibilityLevel;
+            ProductMajorVersion = productMajorVersion;
         }
 
         public string ProductVersion { get; }
         public int? EngineEdition { get; }
-        public int? CompatibilityLevel { get; }
+        public int? ProductMajorVersion { get; }
     }
 }

@@ -129,6 +129,6 @@ public class SqlToolsTests(StandInFixture db) : IClassFixture<StandInFixture>
         ServerInfo info = await new SysCatalogSchemaReader().ReadServerInfoAsync(db.Connection, CancellationToken.None);
         Assert.Equal("16.0.4135.4", info.ProductVersion);
         Assert.Equal(3, info.EngineEdition);
-        Assert.Equal(16, info.CompatibilityLevel);
+        Assert.Equal(16, info.ProductMajorVersion);
     }
 }

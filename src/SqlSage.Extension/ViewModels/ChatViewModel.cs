@@ -279,7 +279,7 @@ namespace SqlSage.Extension.ViewModels
                     ServerInfo info = await new SysCatalogSchemaReader().ReadServerInfoAsync(connection, ct);
                     session.ServerVersion = info.ProductVersion;
                     session.EngineEdition = info.EngineEdition;
-                    session.CompatibilityLevel = info.CompatibilityLevel;
+                    session.ProductMajorVersion = info.ProductMajorVersion;
                 }
                 catch (Exception ex) when (!(ex is OperationCanceledException))
                 {
