@@ -78,13 +78,12 @@ namespace SqlSage.Core
                 // Batch shims take the prompt on stdin: cmd.exe cannot carry arbitrary text as an argument.
                 if (startInfo.RedirectStandardInput)
                 {
-                    var stdinProc = proc;
                     var promptBytes = new UTF8Encoding(false).GetBytes(prompt ?? string.Empty);
                     _ = Task.Run(async () =>
                     {
                         try
                         {
-                            var stdin = stdinProc.StandardInput;
+                            var stdin = proc.StandardInput;
                             await stdin.BaseStream.WriteAsync(promptBytes, 0, promptBytes.Length).ConfigureAwait(false);
                             await stdin.BaseStream.FlushAsync().ConfigureAwait(false);
                             stdin.Close();
@@ -151,10 +150,9 @@ namespace SqlSage.Core
 
             if (!completedSeen)
             {
-                var code = exitCode;
                 var err = stderr.ToString().Trim();
-                if (code != 0 || err.Length > 0)
-                    yield return new TurnEvent.Failed("Claude CLI exited with code " + code + (err.Length > 0 ? ": " + err : " without producing a result."));
+                if (exitCode != 0 || err.Length > 0)
+                    yield return new TurnEvent.Failed("Claude CLI exited with code " + exitCode + (err.Length > 0 ? ": " + err : " without producing a result."));
                 else
                     yield return new TurnEvent.Completed("end_turn");
             }
@@ -164,7 +162,7 @@ namespace SqlSage.Core
         private static bool TryParseLine(string line, List<TurnEvent> sink)
         {
             JsonDocument doc;
-            try { doc = JsonDocumentFrom(line); }
+            try { doc = JsonDocument.Parse(line); }
             catch { return false; }
             using (doc)
             {
@@ -350,9 +348,6 @@ namespace SqlSage.Core
             try { return (p != null && p.HasExited) ? p.ExitCode : -1; } catch { return -1; }
         }
 
-
-        private static JsonDocument JsonDocumentFrom(string line) => JsonDocument.Parse(line);
-
         private static string GetString(JsonElement obj, string name)
         {
             if (obj.ValueKind != JsonValueKind.Object) return null;
@@ -375,7 +370,7 @@ namespace SqlSage.Core
             {
                 if (block.ValueKind != JsonValueKind.Object) continue;
                 if (GetString(block, "type") != "tool_use") continue;
-                var name = GetString(block, "name");                       // e.g. "mcp__sqlsage__sql_schema_snapshot"
+                var name = GetString(block, "name");                       // e.g. "mcp__sqlsage__list_tables"
                 if (name == null || !name.StartsWith("mcp__", StringComparison.Ordinal)) continue;
                 var callId = GetString(block, "id");
                 var toolName = StripMcpPrefix(name);
@@ -385,7 +380,7 @@ namespace SqlSage.Core
             }
         }
 
-        // `mcp__sqlsage__sql_edit_apply` → `sql_edit_apply` (regardless of the server's configured key name).
+        // `mcp__sqlsage__get_schema` → `get_schema` (regardless of the server's configured key name).
         private static string StripMcpPrefix(string toolName)
         {
             if (string.IsNullOrEmpty(toolName)) return toolName;

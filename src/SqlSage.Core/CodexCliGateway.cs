@@ -204,12 +204,11 @@ namespace SqlSage.Core
             }
             else if (!sawTerminal)
             {
-                var code = exitCode;
                 var tail = stderr.ToString().Trim();
-                if (code != 0 || tail.Length > 0)
+                if (exitCode != 0 || tail.Length > 0)
                 {
                     yield return new TurnEvent.Failed(
-                        $"Codex CLI exited with code {code}" +
+                        $"Codex CLI exited with code {exitCode}" +
                         (tail.Length > 0 ? ": " + tail : " without producing a result."));
                 }
                 else
@@ -379,9 +378,9 @@ namespace SqlSage.Core
             var approval = ResolveCodexApproval();
 
             // With an MCP server and approval "bypass" the sandbox flag is replaced by the bypass flag below.
-            var proofMcpSharedWithCli = mcp != null && approval == "bypass";
+            var bypassSandbox = mcp != null && approval == "bypass";
 
-            if (!proofMcpSharedWithCli)
+            if (!bypassSandbox)
             {
                 args.Add("--sandbox");
                 args.Add("read-only");
