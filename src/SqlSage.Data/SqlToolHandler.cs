@@ -24,7 +24,7 @@ namespace SqlSage.Data
         private readonly int _rowLimit;
         private readonly int _timeoutSeconds;
 
-        public SqlToolHandler(Contracts.ConnectionContext connection,
+        public SqlToolHandler(ConnectionContext connection,
                               ISqlClassifier? classifier = null,
                               ISchemaReader? schemaReader = null,
                               IQueryExecutor? executor = null,
@@ -85,8 +85,8 @@ namespace SqlSage.Data
                 {
                     case "list_tables":
                     {
-                        string callId = invocation.CallId;
-                        string tables = await _schema.ListTablesAsync(_connection, ct).ConfigureAwait(false); return Ok(callId, tables);
+                        string tables = await _schema.ListTablesAsync(_connection, ct).ConfigureAwait(false);
+                        return Ok(invocation.CallId, tables);
                     }
 
                     case "get_schema":
@@ -94,8 +94,8 @@ namespace SqlSage.Data
                         string? name = GetString(invocation.JsonInput, "object_name");
                         if (string.IsNullOrWhiteSpace(name))
                             return Err(invocation.CallId, "Missing required argument 'object_name'.");
-                        string callId = invocation.CallId;
-                        string description = await _schema.DescribeObjectAsync(_connection, name!, ct).ConfigureAwait(false); return Ok(callId, description);
+                        string description = await _schema.DescribeObjectAsync(_connection, name!, ct).ConfigureAwait(false);
+                        return Ok(invocation.CallId, description);
                     }
 
                     case "execute_query":
@@ -351,7 +351,7 @@ ORDER BY p.plan_id;";
                         {
                             if (v.ValueKind == JsonValueKind.Number && v.TryGetInt32(out int num))
                                 return Math.Min(Math.Max(num, min), max);
-                            if (v.ValueKind == JsonValueKind.String && int.TryParse(v.GetString(), System.Globalization.NumberStyles.Integer, Inv, out int num2))
+                            if (v.ValueKind == JsonValueKind.String && int.TryParse(v.GetString(), NumberStyles.Integer, Inv, out int num2))
                                 return Math.Min(Math.Max(num2, min), max);
                         }
                     }
@@ -372,7 +372,7 @@ ORDER BY p.plan_id;";
                     {
                         if (v.ValueKind == JsonValueKind.Number && v.TryGetInt64(out long num))
                             return num;
-                        if (v.ValueKind == JsonValueKind.String && long.TryParse(v.GetString(), System.Globalization.NumberStyles.Integer, Inv, out long num2))
+                        if (v.ValueKind == JsonValueKind.String && long.TryParse(v.GetString(), NumberStyles.Integer, Inv, out long num2))
                             return num2;
                     }
                 }
