@@ -14,9 +14,9 @@ namespace SqlSage.Extension
     /// </summary>
     [PackageRegistration(UseManagedResourcesOnly = true, AllowsBackgroundLoading = true)]
     [Guid(PackageGuidString)]
-    // Background auto-load when this UI context becomes active.
-    [ProvideAutoLoad("{E80EF1CB-6D64-4609-8FAA-FEACFD3BC89F}", PackageAutoLoadFlags.BackgroundLoad)]
-    [ProvideToolWindow(typeof(ChatToolWindow), Style = VsDockStyle.Tabbed, Window = "3ae79031-e1bc-11d0-8f78-00a0c9110057")]
+    // Background auto-load once the shell is initialized.
+    [ProvideAutoLoad(VSConstants.UICONTEXT.ShellInitialized_string, PackageAutoLoadFlags.BackgroundLoad)]
+    [ProvideToolWindow(typeof(ChatToolWindow), Style = VsDockStyle.Tabbed, Window = Microsoft.VisualStudio.Shell.Interop.ToolWindowGuids.SolutionExplorer)]
     [ProvideMenuResource("Menus.ctmenu", 1)]
     public sealed class SqlSagePackage : AsyncPackage
     {
@@ -58,7 +58,7 @@ namespace SqlSage.Extension
             catch (Exception ex)
             {
                 var log = await this.GetServiceAsync(typeof(Microsoft.VisualStudio.Shell.Interop.SVsActivityLog)) as Microsoft.VisualStudio.Shell.Interop.IVsActivityLog;
-                log?.LogEntry((uint)Microsoft.VisualStudio.Shell.Interop.__ACTIVITYLOG_ENTRYTYPE.ALE_WARNING, nameof(SqlSagePackage), "Auto-show of the SQL Sage chat tool window failed: " + ex?.ToString());
+                log?.LogEntry((uint)Microsoft.VisualStudio.Shell.Interop.__ACTIVITYLOG_ENTRYTYPE.ALE_WARNING, nameof(SqlSagePackage), "Auto-show of the SQL Sage chat tool window failed: " + ex);
             }
         }
     }

@@ -103,7 +103,7 @@ namespace SqlSage.Extension
             try
             {
                 dte.ItemOperations.NewFile(@"General\Text File", "SQL Sage",
-                    "{7651A703-06E5-11D1-8EBD-00A0C90F26EA}");
+                    EnvDTE.Constants.vsViewKindTextView);
                 return true;
             }
             catch

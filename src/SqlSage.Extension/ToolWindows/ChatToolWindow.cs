@@ -14,7 +14,7 @@ namespace SqlSage.Extension
 {
     /// <summary>
     /// Host pane for the chat UI. On create it builds the three providers and wires the ChatViewModel
-    /// to the live DMV connection / session manager, then renders ChatView as the WPF content.
+    /// to the active SSMS connection / session manager, then renders ChatView as the WPF content.
     /// </summary>
     [Guid(WindowGuidString)]
     public sealed class ChatToolWindow : ToolWindowPane
@@ -38,8 +38,8 @@ namespace SqlSage.Extension
 
         private static ChatProvider BuildClaudeProvider()
         {
-            var gw0 = new CliDelegationGateway();
-            var exePath = gw0.ExecutablePath;
+            var defaultGateway = new CliDelegationGateway();
+            var exePath = defaultGateway.ExecutablePath;
             return new ChatProvider
             {
                 Id = "claude",
@@ -49,11 +49,11 @@ namespace SqlSage.Extension
                 SignInButtonText = "Sign in with Claude",
                 InstallButtonText = "Install Claude Code",
                 ExecutablePath = exePath,
-                IsAvailable = gw0.IsAvailable,
+                IsAvailable = defaultGateway.IsAvailable,
                 SupportsTools = true,
                 CapabilityNote = null,
                 Models = MapModels(CuratedModels.ClaudeCli),
-                LoadModelsAsync = ct => gw0.ListModelsAsync(ct),
+                LoadModelsAsync = ct => defaultGateway.ListModelsAsync(ct),
                 DefaultModelId = "sonnet",
                 ProbeAuthAsync = async ct =>
                 {
@@ -62,12 +62,12 @@ namespace SqlSage.Extension
                 },
                 LaunchSignIn = () => ClaudeCliAuth.LaunchSignIn(exePath),
                 OpenInstallPage = ClaudeCliAuth.OpenInstallPage,
-                // The DMV tool handler is created first and handed to the gateway; a fresh gateway is
+                // The SQL tool handler is created first and handed to the gateway; a fresh gateway is
                 // built per session.
                 CreateSession = (conn, modelId) =>
                 {
-                    var dmv = new SqlToolHandler(conn);
-                    var gw = new CliDelegationGateway(executablePath: exePath, toolHandler: dmv);
+                    var toolHandler = new SqlToolHandler(conn);
+                    var gw = new CliDelegationGateway(executablePath: exePath, toolHandler: toolHandler);
                     return new ChatSession(gw, null) { Model = modelId };
                 }
             };
@@ -75,8 +75,8 @@ namespace SqlSage.Extension
 
         private static ChatProvider BuildOpenAiProvider()
         {
-            var gw0 = new CodexCliGateway();
-            var exePath = gw0.ExecutablePath;
+            var defaultGateway = new CodexCliGateway();
+            var exePath = defaultGateway.ExecutablePath;
             return new ChatProvider
             {
                 Id = "openai",
@@ -86,11 +86,11 @@ namespace SqlSage.Extension
                 SignInButtonText = "Sign in with OpenAI",
                 InstallButtonText = "Install Codex",
                 ExecutablePath = exePath,
-                IsAvailable = gw0.IsAvailable,
+                IsAvailable = defaultGateway.IsAvailable,
                 SupportsTools = false,
                 CapabilityNote = "OpenAI (Codex) runs as chat only — live SQL execution (tools) is Claude-only for now.",
                 Models = MapModels(CuratedModels.Codex),
-                LoadModelsAsync = ct => gw0.ListModelsAsync(ct),
+                LoadModelsAsync = ct => defaultGateway.ListModelsAsync(ct),
                 DefaultModelId = "gpt-5.4-mini",
                 ProbeAuthAsync = async ct =>
                 {
@@ -135,8 +135,8 @@ namespace SqlSage.Extension
                 CreateSession = (conn, modelId) =>
                 {
                     var gw = new ByokAnthropicGateway(keyStore.Load(), modelId);
-                    var dmv = new SqlToolHandler(conn);
-                    return new ChatSession(gw, dmv) { Model = modelId };
+                    var toolHandler = new SqlToolHandler(conn);
+                    return new ChatSession(gw, toolHandler) { Model = modelId };
                 }
             };
         }
