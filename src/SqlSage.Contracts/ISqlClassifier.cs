@@ -1,7 +1,7 @@
 namespace SqlSage.Contracts
 {
     /// <summary>
-    /// Classifies an ad-hoc SQL string as Read, Write, Ddl or Unknown, which decides
+    /// Classifies an ad-hoc SQL string as ReadOnly, Mutating, Schema or Unsafe, which decides
     /// whether a statement runs without confirmation.
     /// </summary>
     public interface ISqlClassifier

@@ -11,7 +11,7 @@ namespace SqlSage.Contracts
             Reason = reason;
         }
 
-        /// <summary>True unless Class is Read.</summary>
+        /// <summary>True unless Class is ReadOnly.</summary>
         public bool RequiresConfirmation => Class != SqlClass.ReadOnly;
     }
 }

@@ -44,7 +44,7 @@ public sealed class ChatSession
     /// </summary>
     public string? SystemPromptOverride { get; set; }
 
-    /// <summary>Model identifier for the gateway's next turn (e.g. "claude-haiku-4-5", "qwen2.5-coder:32b").
+    /// <summary>Model identifier for the gateway's next turn (e.g. "claude-sonnet-4-5", "gpt-5.4-mini").
     /// Mutate per turn like <see cref="MaxTokens"/>. Null = the gateway's default.</summary>
     public string? Model { get; set; }
 
@@ -180,7 +180,7 @@ public sealed class ChatSession
                 && iteration + 1 < _maxToolIterations;
             if (!wantTools)
             {
-                // The model produced its answer. Record it in the log,'complete', and stop.
+                // The model produced its answer. Record it in the log, complete, and stop.
                 if (turnText.Length > 0)
                 {
                     _messages.Add(ChatMessage.Assistant(turnText.ToString()));
