@@ -61,7 +61,7 @@ namespace SqlSage.Data
                 MatchCollection separators = GoSeparator.Matches(sql);
                 int next = 0;
                 string count = string.Empty; // " n" of a "GO n" after the last formatted batch: it runs n times
-                foreach (string batch in SplitOnGo(sql))
+                foreach (string batch in SplitOnGo(sql, separators))
                 {
                     string after = next < separators.Count ? separators[next++].Groups["count"].Value : string.Empty;
                     if (string.IsNullOrWhiteSpace(batch)) continue;
@@ -102,10 +102,10 @@ namespace SqlSage.Data
             }
         }
 
-        private static IEnumerable<string> SplitOnGo(string sql)
+        private static IEnumerable<string> SplitOnGo(string sql, MatchCollection separators)
         {
             int last = 0;
-            foreach (Match m in GoSeparator.Matches(sql))
+            foreach (Match m in separators)
             {
                 yield return sql.Substring(last, m.Index - last);
                 last = m.Index + m.Length;
